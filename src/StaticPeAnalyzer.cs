@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 using Iced.Intel;
+using Decoder = Iced.Intel.Decoder;
 using NorleRio;
 
 namespace NorleRio
