@@ -25,6 +25,9 @@ namespace NorleRio
         /// <summary>云端 API 根地址。</summary>
         public static string GetServerBaseUrl()
         {
+            // NORLERIO_SERVER_URL overrides the built-in address (local runs and tests).
+            string env = Environment.GetEnvironmentVariable("NORLERIO_SERVER_URL");
+            if (!string.IsNullOrWhiteSpace(env)) return env.TrimEnd('/');
             return "http://203.0.113.10/trainer-api";
         }
 

@@ -488,6 +488,12 @@ namespace NorleRio
             // For example, T("foo") returns "foo" when neither table has it.
             return ChineseStrings.Value.TryGetValue(key, out zh) ? zh : key;
         }
+
+        /// <summary>按当前语言取文本后以 string.Format 填入参数（{0}、{1}…）</summary>
+        public static string TF(string key, params object[] args)
+        {
+            return string.Format(T(key), args);
+        }
     }
 
 
