@@ -3206,6 +3206,22 @@ namespace NorleRio
         }
 
         /// <summary>
+        /// After finish only the test writes at adopted feature addresses remain; they now belong
+        /// to the trainer profile, so they are forgotten here and never reverted.
+        /// </summary>
+        public void AdoptWrittenAddressesToProfile()
+        {
+            _originalValues.Clear();
+        }
+
+        /// <summary>紧急复位：先停掉锁定线程，再还原全部试写与补丁。</summary>
+        public void EmergencyWriteReset()
+        {
+            StopLockThread();
+            RestoreAllTestWrites();
+        }
+
+        /// <summary>
         /// Unlike RestoreUnadoptedWrites, this reverts every test write and every patch, adopted or
         /// not, and empties both tables.
         /// </summary>

@@ -463,7 +463,7 @@ namespace NorleRio
                         Dispatcher.Invoke(() => { if (agentProgressPanel != null) agentProgressPanel.Visibility = System.Windows.Visibility.Collapsed; });
                         var subCon = new StackPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch };
                         var subBubble = addBubble(false, "📋 积分已用完，你可以通过两种方式立即继续 AI 调试，不打断对话：\n① 【继续】一局限定（50 积分，约 1 分钱）：仅本次对话集成约 12 万 Token 的 AI 调试 + 查看共享词条已验证次数；\n② 【终点】全局超时期（365 天，10 元）：全工程联动 + AI 辅助 + 查看共享词条已验证次数 + 整局共用额度。");
-                        subCon.Children.Add(subBubble.Child as System.Windows.Controls.Border);
+                        var subChild = subBubble.Child; subBubble.Child = null; chatStack.Children.Remove(subBubble); subCon.Children.Add(subChild as System.Windows.Controls.Border);
 
                         var btnPanel = new Grid { Margin = new System.Windows.Thickness(0, 0, 0, 10), HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch };
                         btnPanel.ColumnDefinitions.Add(new ColumnDefinition { Width = new System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
@@ -558,7 +558,7 @@ namespace NorleRio
                     Dispatcher.Invoke(() => { if (agentProgressPanel != null) agentProgressPanel.Visibility = System.Windows.Visibility.Collapsed; });
                     var con = new StackPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch };
                     var m = addBubble(false, AppLang.T("retry_service_fail") + "\n\n" + (string.IsNullOrWhiteSpace(stepErr) ? AppLang.T("retry_unknown") : stepErr) + "\n\n" + AppLang.T("token_no_loss"));
-                    con.Children.Add(m.Child as System.Windows.Controls.Border);
+                    var mChild = m.Child; m.Child = null; chatStack.Children.Remove(m); con.Children.Add(mChild as System.Windows.Controls.Border);
                     var retryBtn = new Button {
                         Content = AppLang.T("between_rounds_retry"),
                         Height = 36,

@@ -621,7 +621,7 @@ namespace NorleRio
             return AobScan(pattern, moduleName, maxCount).Count;
         }
 
-        private List<IntPtr> AobScan(string pattern, string moduleName, int maxResults)
+        public List<IntPtr> AobScan(string pattern, string moduleName, int maxResults)
         {
             var hits = new List<IntPtr>();
             byte[] pat;
@@ -731,7 +731,7 @@ namespace NorleRio
         }
 
         /// <summary>在目标 ±2GB 内分配可执行内存（rel32 jmp 可达）；32 位目标直接分配</summary>
-        private IntPtr AllocNear(long target, int size)
+        public IntPtr AllocNear(long target, int size)
         {
             if (_is32) return VirtualAllocEx(_handle, IntPtr.Zero, (UIntPtr)(uint)size, MEM_COMMIT | MEM_RESERVE, PAGE_EXECUTE_READWRITE);
             const long range = 0x7FF00000;

@@ -554,7 +554,7 @@ namespace NorleRio
                             for (int origDelta = isRipRel32 ? 0 : 4; origDelta >= 0; origDelta--)
                             {
                                 int origPtr = i - origDelta;
-                                if (origPtr < ptr) break;
+                                if (origPtr < ptr) continue;
 
                                 int maxLen = Math.Min(15, end - origPtr);
                                 byte[] buf = new byte[maxLen];
@@ -625,7 +625,7 @@ namespace NorleRio
                             for (int origDelta = isRelCall ? 0 : 4; origDelta >= 0; origDelta--)
                             {
                                 int origPtr = i - origDelta;
-                                if (origPtr < ptr) break;
+                                if (origPtr < ptr) continue;
 
                                 int maxLen = Math.Min(15, end - origPtr);
                                 byte[] buf = new byte[maxLen];
