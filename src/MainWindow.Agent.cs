@@ -12,7 +12,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using BrimeZa;
 using XiRangFidelityEngine;
-using WinForms = System.Windows.Forms;
 
 namespace NorleRio
 {
@@ -316,12 +315,9 @@ namespace NorleRio
 
         private void bindGameFolder()
         {
-            string folder;
-            using (var dlg = new WinForms.FolderBrowserDialog { Description = "选择游戏根目录文件夹" })
-            {
-                if (dlg.ShowDialog() != WinForms.DialogResult.OK) return;
-                folder = dlg.SelectedPath;
-            }
+            var picker = new DarkFolderPicker(this, "选择游戏根目录文件夹");
+            if (picker.ShowDialog() != true) return;
+            string folder = picker.SelectedPath;
             string msg, detail;
             string exe = LocalBinaryAnalyzer.DetectMainGameExecutable(folder, out msg, out detail);
             if (string.IsNullOrEmpty(exe) || !File.Exists(exe))

@@ -1,0 +1,77 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Web.Script.Serialization;
+using XiRangFidelityEngine;
+using Xunit;
+
+namespace NorleRio.Tests
+{
+    public class PartTests
+    {
+        // Binding a game folder: the main executable is a valid PE that is not an installer, and a
+        // Shipping build wins over a bigger file.
+        [Fact]
+        public void BindingAFolderPicksTheGameExecutable()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "norlerio-bind-" + System.Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(dir, "Binaries"));
+            File.Move(TestPe.Write(true, new byte[] { 0xC3 }), Path.Combine(dir, "unins000.exe"));
+            File.Move(TestPe.Write(true, new byte[] { 0xC3 }), Path.Combine(dir, "Binaries", "Game-Win64-Shipping.exe"));
+            File.WriteAllBytes(Path.Combine(dir, "notes.exe"), new byte[4096]);
+            string msg, detail;
+            Assert.Equal(Path.Combine(dir, "Binaries", "Game-Win64-Shipping.exe"), LocalBinaryAnalyzer.DetectMainGameExecutable(dir, out msg, out detail));
+            Assert.Equal("", LocalBinaryAnalyzer.DetectMainGameExecutable(Path.Combine(dir, "missing"), out msg, out detail));
+        }
+
+        // The agent's writer and progress filters, and the hook cover that patch_code needs.
+        [Fact]
+        public void AgentFiltersDropTimersStackWritesAndSystemModules()
+        {
+            Assert.True(ProgressCandidateFilter.IsTimerHistory(new List<double> { 3, 10, 10.5, 11, 11.52, 12 }, 0.5));
+            Assert.False(ProgressCandidateFilter.IsTimerHistory(new List<double> { 3, 10, 11, 12, 13, 14 }, 0.5));
+            Assert.True(ProgressCandidateFilter.IsExcludedWriterModule("VCRUNTIME140.dll"));
+            Assert.False(ProgressCandidateFilter.IsExcludedWriterModule("Game.exe"));
+            Assert.True(ProgressCandidateFilter.IsStackAddressing("mov [rsp+20h],eax"));
+            Assert.False(ProgressCandidateFilter.IsStackAddressing("mov [rcx+8],eax"));
+
+            int cover;
+            List<InstructionInfo> ins;
+            string reason;
+            // mov [rcx],eax; mov rax,rbx -> 5 bytes in two whole instructions
+            Assert.True(MiniDisasm.CalculateHookCover(new byte[] { 0x89, 0x01, 0x48, 0x8B, 0xC3, 0x90, 0x90, 0x90 }, 0, 0x1000, true, out cover, out ins, out reason));
+            Assert.Equal(5, cover);
+            Assert.Equal(2, ins.Count);
+            // a ret before five bytes are covered cannot be hooked
+            Assert.False(MiniDisasm.CalculateHookCover(new byte[] { 0x89, 0x01, 0xC3, 0xCC, 0xCC, 0xCC, 0xCC, 0xCC }, 0, 0x1000, true, out cover, out ins, out reason));
+        }
+
+        // A saved AI trainer spec (JSON) loads its options; none switches on without the game.
+        [Fact]
+        public void TrainerSpecLoadsButNeedsTheGameToSwitchOn()
+        {
+            var spec = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(
+                "{\"gameName\":\"G\",\"options\":[{\"key\":\"hp\",\"label\":\"锁定血量\",\"mode\":\"pointer_lock\",\"lockValue\":99.5},{\"key\":\"t\",\"mode\":\"time_scale\"}]}");
+            var rt = new TrainerRuntime(new MemoryEngine());
+            rt.Load(spec);
+            Assert.Equal(2, rt.Options.Count);
+            Assert.Equal(99.5, rt.Options[0].LockValue);
+            string err;
+            Assert.False(rt.SetEnabled(rt.Options[0], true, out err));
+            Assert.False(rt.Options[0].Enabled);
+        }
+
+        // The library remembers requested games and starred games.
+        [Fact]
+        public void LibraryRemembersRequestsAndFavourites()
+        {
+            string name = "Req " + System.Guid.NewGuid().ToString("N");
+            RequestStore.AddRequest("  " + name + " ");
+            Assert.True(RequestStore.IsRequested(name.ToUpperInvariant()));
+            string id = "fav-" + System.Guid.NewGuid().ToString("N");
+            Assert.True(FavoriteStore.Toggle(id));
+            Assert.True(FavoriteStore.IsFavorite(id, null));
+            Assert.False(FavoriteStore.Toggle(id));
+            Assert.False(FavoriteStore.IsFavorite(id, null));
+        }
+    }
+}
