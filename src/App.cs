@@ -18,6 +18,11 @@ namespace NorleRio
             // Closing or cancelling the dialog leaves ResultSession null and ends the program.
             if (auth.ShowDialog() != true || auth.ResultSession == null) return;
 
+            // A stored licence is checked with the server before use; a refused one is removed.
+            var lic = CryptoLicense.LoadLocalLicense();
+            string verifyMsg;
+            if (lic != null) CryptoLicense.VerifyOnline(lic, out verifyMsg);
+
             var main = new MainWindow(auth.ResultSession);
             app.MainWindow = main;
             app.ShutdownMode = ShutdownMode.OnMainWindowClose;

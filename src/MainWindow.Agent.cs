@@ -119,6 +119,7 @@ namespace NorleRio
             }
             selectedGameName = game.DisplayName;
             selectedProcessInfo = game.ProcessName;
+            Task.Run(() => CryptoLicense.SendHeartbeat(HotUpdater.CurrentVersion, game.DisplayName));
             if (!sameGame)
             {
                 currentTrainerSpec = LoadLastAiHistoryNode();
