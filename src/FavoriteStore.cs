@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Text;
 using System.Web.Script.Serialization;
 using BrimeZa;
 
@@ -13,9 +11,7 @@ namespace NorleRio
     /// </summary>
     public static class FavoriteStore
     {
-        private static readonly string FilePath = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "BrimeZa", "favorites.json");
+        private const string FileName = "favorites.json";
 
         private static HashSet<string> _ids;
         private static bool _pruned;
@@ -49,11 +45,7 @@ namespace NorleRio
         private static HashSet<string> Load()
         {
             if (_ids != null) return _ids;
-            try
-            {
-                if (File.Exists(FilePath))
-                    _ids = new HashSet<string>(new JavaScriptSerializer().Deserialize<List<string>>(File.ReadAllText(FilePath, Encoding.UTF8)) ?? new List<string>());
-            }
+            try { _ids = new HashSet<string>(new JavaScriptSerializer().Deserialize<List<string>>(UserDataFile.ReadText(FileName) ?? "[]") ?? new List<string>()); }
             catch { }
             if (_ids == null) _ids = new HashSet<string>();
             return _ids;
@@ -61,12 +53,7 @@ namespace NorleRio
 
         private static void Save()
         {
-            try
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
-                File.WriteAllText(FilePath, new JavaScriptSerializer().Serialize(_ids.ToList()), Encoding.UTF8);
-            }
-            catch { }
+            UserDataFile.WriteText(FileName, new JavaScriptSerializer().Serialize(_ids.ToList()));
         }
     }
 }

@@ -56,7 +56,7 @@ namespace NorleRio
         }
 
         /// <summary>True when remote (e.g. "1.6.0" or "v1.6.0") is a higher version than local.</summary>
-        public static bool IsNewer(string remote, string local)
+        private static bool IsNewer(string remote, string local)
         {
             Version r, l;
             if (!Version.TryParse((remote ?? "").Trim().TrimStart('v', 'V'), out r)) return false;

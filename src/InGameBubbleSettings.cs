@@ -1,7 +1,3 @@
-using System;
-using System.IO;
-using System.Text;
-
 namespace NorleRio
 {
     /// <summary>
@@ -10,9 +6,7 @@ namespace NorleRio
     /// </summary>
     public static class InGameBubbleSettings
     {
-        private static readonly string FilePath = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "BrimeZa", "ingame_bubble.txt");
+        private const string FileName = "ingame_bubble.txt";
 
         private static bool? _show;
 
@@ -20,27 +14,13 @@ namespace NorleRio
         {
             get
             {
-                if (_show == null)
-                {
-                    _show = true;
-                    try
-                    {
-                        if (File.Exists(FilePath))
-                            _show = File.ReadAllText(FilePath, Encoding.UTF8).Trim() != "0";
-                    }
-                    catch { }
-                }
+                if (_show == null) _show = (UserDataFile.ReadText(FileName) ?? "").Trim() != "0";
                 return _show.Value;
             }
             set
             {
                 _show = value;
-                try
-                {
-                    Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
-                    File.WriteAllText(FilePath, value ? "1" : "0", Encoding.UTF8);
-                }
-                catch { }
+                UserDataFile.WriteText(FileName, value ? "1" : "0");
             }
         }
     }

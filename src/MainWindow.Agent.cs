@@ -508,17 +508,25 @@ namespace NorleRio
             if (!spec.ContainsKey("processName")) spec["processName"] = selectedProcessInfo ?? "";
         }
 
-        private static string aiHistoryDir()
-        {
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BrimeZa", "ai_history");
-        }
-
         private string aiHistoryFile()
         {
             string name = string.IsNullOrEmpty(selectedGameName) ? selectedProcessInfo : selectedGameName;
             if (string.IsNullOrEmpty(name)) name = "unknown";
             foreach (char c in Path.GetInvalidFileNameChars()) name = name.Replace(c, '_');
-            return Path.Combine(aiHistoryDir(), name + ".json");
+            return Path.Combine("ai_history", name + ".json");
+        }
+
+        /// <summary>The per-game history of generated specs (oldest first); empty when there is none.</summary>
+        private List<object> LoadAiHistory()
+        {
+            var list = new List<object>();
+            try
+            {
+                var old = new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.DeserializeObject(UserDataFile.ReadText(aiHistoryFile()) ?? "[]") as object[];
+                if (old != null) list.AddRange(old);
+            }
+            catch { }
+            return list;
         }
 
         /// <summary>Appends a generated spec to the per-game history file (newest last).</summary>
@@ -526,36 +534,17 @@ namespace NorleRio
         {
             if (spec == null) return;
             completeSpec(spec);
-            try
-            {
-                var ser = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
-                string file = aiHistoryFile();
-                var list = new List<object>();
-                if (File.Exists(file))
-                {
-                    var old = ser.DeserializeObject(File.ReadAllText(file, System.Text.Encoding.UTF8)) as object[];
-                    if (old != null) list.AddRange(old);
-                }
-                var node = new Dictionary<string, object>(spec);
-                node["savedAt"] = DateTime.UtcNow.ToString("o");
-                list.Add(node);
-                Directory.CreateDirectory(aiHistoryDir());
-                File.WriteAllText(file, ser.Serialize(list), System.Text.Encoding.UTF8);
-            }
-            catch { }
+            var list = LoadAiHistory();
+            var node = new Dictionary<string, object>(spec);
+            node["savedAt"] = DateTime.UtcNow.ToString("o");
+            list.Add(node);
+            UserDataFile.WriteText(aiHistoryFile(), new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Serialize(list));
         }
 
         private Dictionary<string, object> LoadLastAiHistoryNode()
         {
-            try
-            {
-                string file = aiHistoryFile();
-                if (!File.Exists(file)) return null;
-                var list = new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.DeserializeObject(File.ReadAllText(file, System.Text.Encoding.UTF8)) as object[];
-                if (list == null || list.Length == 0) return null;
-                return list[list.Length - 1] as Dictionary<string, object>;
-            }
-            catch { return null; }
+            var list = LoadAiHistory();
+            return list.Count > 0 ? list[list.Count - 1] as Dictionary<string, object> : null;
         }
 
         /// <summary>Refreshes the points label from the server in the background.</summary>

@@ -521,7 +521,7 @@ namespace NorleRio
         }
 
         /// <summary>自动类型：前后两值都是合理 float 且符合筛选取 Float；否则都是合理 int32 且符合取 Int32；否则 Unknown</summary>
-        public static ScanValueType ClassifyChange(byte[] prev, byte[] cur, int offset, RelativeFilter filter)
+        private static ScanValueType ClassifyChange(byte[] prev, byte[] cur, int offset, RelativeFilter filter)
         {
             float pf = BitConverter.ToSingle(prev, offset), cf = BitConverter.ToSingle(cur, offset);
             if (IsPlausibleFloat(pf) && IsPlausibleFloat(cf))
@@ -544,7 +544,7 @@ namespace NorleRio
         // ============================================================
 
         /// <summary>该模式要扫描的数值类型</summary>
-        public static ScanValueType[] TypesForMode(ScanMode mode)
+        private static ScanValueType[] TypesForMode(ScanMode mode)
         {
             switch (mode)
             {
@@ -558,7 +558,7 @@ namespace NorleRio
         /// <summary>
         /// int32 精确相等；FloatExact 与 float(target) 相差 ≤ 0.001；SmartResource 的 float/double 与 DoubleRange 落在 (target-1, target+1)
         /// </summary>
-        public static bool MatchesValue(ScanMode mode, ScanValueType type, double actual, double target)
+        private static bool MatchesValue(ScanMode mode, ScanValueType type, double actual, double target)
         {
             if (Array.IndexOf(TypesForMode(mode), type) < 0) return false;
             if (type == ScanValueType.Int32) return actual == target;
@@ -567,7 +567,7 @@ namespace NorleRio
         }
 
         /// <summary>相对比较；NaN 永不匹配</summary>
-        public static bool MatchesRelative(RelativeFilter filter, double prev, double cur)
+        private static bool MatchesRelative(RelativeFilter filter, double prev, double cur)
         {
             if (double.IsNaN(prev) || double.IsNaN(cur)) return false;
             switch (filter)
@@ -580,7 +580,7 @@ namespace NorleRio
         }
 
         /// <summary>解析 "48 8B ?? 05 ?" 形式的特征码；"?"/"??" 为通配。空或非法返回 false</summary>
-        public static bool TryParseAobPattern(string pattern, out byte[] bytes, out bool[] mask)
+        private static bool TryParseAobPattern(string pattern, out byte[] bytes, out bool[] mask)
         {
             bytes = null;
             mask = null;
@@ -600,7 +600,7 @@ namespace NorleRio
         }
 
         /// <summary>在 buf[start, end) 起点范围内查找特征码（整段需落在 buf[0, len) 内），找不到返回 -1</summary>
-        public static int IndexOfPattern(byte[] buf, int len, int start, int end, byte[] pat, bool[] mask)
+        private static int IndexOfPattern(byte[] buf, int len, int start, int end, byte[] pat, bool[] mask)
         {
             for (int i = start; i < end && i + pat.Length <= len; i++)
             {
@@ -664,10 +664,7 @@ namespace NorleRio
                 return false;
             }
 
-            var jmp = new byte[coverLength];
-            jmp[0] = 0xE9;
-            BitConverter.GetBytes((int)(cave.ToInt64() - (hook + 5))).CopyTo(jmp, 1);
-            for (int i = 5; i < coverLength; i++) jmp[i] = 0x90;
+            byte[] jmp = BuildHookJump(hook, cave.ToInt64(), coverLength);
             if (!WriteProtectedBytes(address, jmp))
             {
                 VirtualFreeEx(_handle, cave, UIntPtr.Zero, MEM_RELEASE);
@@ -676,6 +673,16 @@ namespace NorleRio
             originalBytes = orig;
             caveAddress = cave;
             return true;
+        }
+
+        /// <summary>jmp rel32 from hook to cave, padded with NOPs to coverLength.</summary>
+        public static byte[] BuildHookJump(long hookAddress, long caveAddress, int coverLength)
+        {
+            var jmp = new byte[Math.Max(5, coverLength)];
+            jmp[0] = 0xE9;
+            BitConverter.GetBytes((int)(caveAddress - (hookAddress + 5))).CopyTo(jmp, 1);
+            for (int i = 5; i < jmp.Length; i++) jmp[i] = 0x90;
+            return jmp;
         }
 
         /// <summary>还原原字节并释放代码洞</summary>
@@ -690,7 +697,7 @@ namespace NorleRio
         /// 生成代码洞机器码：原指令（首条为写入指令）→ 对其内存操作数写入常量 → 其余被覆盖指令 → jmp hook+len。
         /// 原指令整段解码必须恰好等于 originalCode 长度，首条必须含显式内存操作数，否则返回 null
         /// </summary>
-        public static byte[] BuildForceValueCave(byte[] originalCode, ulong hookAddress, ulong caveAddress, int bitness, double value, string valueType)
+        private static byte[] BuildForceValueCave(byte[] originalCode, ulong hookAddress, ulong caveAddress, int bitness, double value, string valueType)
         {
             var decoder = Iced.Intel.Decoder.Create(bitness, new ByteArrayCodeReader(originalCode), hookAddress, DecoderOptions.None);
             ulong end = hookAddress + (ulong)originalCode.Length;

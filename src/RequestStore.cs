@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Text;
 using System.Web.Script.Serialization;
 
 namespace NorleRio
@@ -13,9 +11,7 @@ namespace NorleRio
     /// </summary>
     public static class RequestStore
     {
-        private static readonly string FilePath = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "BrimeZa", "requests.json");
+        private const string FileName = "requests.json";
 
         private static List<string> _requests;
 
@@ -25,12 +21,7 @@ namespace NorleRio
             string name = (gameName ?? "").Trim();
             if (name.Length == 0 || IsRequested(name)) return;
             Load().Add(name);
-            try
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
-                File.WriteAllText(FilePath, new JavaScriptSerializer().Serialize(_requests), Encoding.UTF8);
-            }
-            catch { }
+            UserDataFile.WriteText(FileName, new JavaScriptSerializer().Serialize(_requests));
         }
 
         public static bool IsRequested(string gameName)
@@ -44,11 +35,7 @@ namespace NorleRio
         private static List<string> Load()
         {
             if (_requests != null) return _requests;
-            try
-            {
-                if (File.Exists(FilePath))
-                    _requests = new JavaScriptSerializer().Deserialize<List<string>>(File.ReadAllText(FilePath, Encoding.UTF8));
-            }
+            try { _requests = new JavaScriptSerializer().Deserialize<List<string>>(UserDataFile.ReadText(FileName) ?? "null"); }
             catch { }
             if (_requests == null) _requests = new List<string>();
             return _requests;

@@ -264,7 +264,7 @@ namespace XiRangFidelityEngine
                 return false;
             }
             byte[] code = BuildStaticCave(body, cave.ToInt64(), hook.ToInt64() + cover);
-            byte[] jmp = BuildHookJump(hook.ToInt64(), cave.ToInt64(), cover);
+            byte[] jmp = MemoryEngine.BuildHookJump(hook.ToInt64(), cave.ToInt64(), cover);
             if (!_engine.WriteProtectedBytes(cave, code) || !_engine.WriteProtectedBytes(hook, jmp))
             {
                 _engine.UninstallAobCave(hook, orig, cave);
@@ -288,7 +288,7 @@ namespace XiRangFidelityEngine
         }
 
         /// <summary>Cave body followed by jmp rel32 to returnAddress.</summary>
-        public static byte[] BuildStaticCave(byte[] body, long caveAddress, long returnAddress)
+        private static byte[] BuildStaticCave(byte[] body, long caveAddress, long returnAddress)
         {
             var code = new byte[body.Length + 5];
             Array.Copy(body, code, body.Length);
@@ -298,19 +298,9 @@ namespace XiRangFidelityEngine
             return code;
         }
 
-        /// <summary>jmp rel32 from hook to cave, padded with NOPs to coverLength.</summary>
-        public static byte[] BuildHookJump(long hookAddress, long caveAddress, int coverLength)
-        {
-            var jmp = new byte[Math.Max(5, coverLength)];
-            jmp[0] = 0xE9;
-            BitConverter.GetBytes((int)(caveAddress - (hookAddress + 5))).CopyTo(jmp, 1);
-            for (int i = 5; i < jmp.Length; i++) jmp[i] = 0x90;
-            return jmp;
-        }
-
         // ---- parsing ----
 
-        public static byte[] ParseHex(string hex)
+        private static byte[] ParseHex(string hex)
         {
             var bytes = new List<byte>();
             foreach (string t in (hex ?? "").Split(new[] { ' ', ',', '-', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
@@ -321,7 +311,7 @@ namespace XiRangFidelityEngine
             return bytes.ToArray();
         }
 
-        public static int[] ParseOffsets(Dictionary<string, object> opt)
+        private static int[] ParseOffsets(Dictionary<string, object> opt)
         {
             var list = new List<int>();
             var seq = opt.ContainsKey("offsets") ? opt["offsets"] as IEnumerable : null;
@@ -330,7 +320,7 @@ namespace XiRangFidelityEngine
             return list.ToArray();
         }
 
-        public static ScanValueType ParseType(string s)
+        private static ScanValueType ParseType(string s)
         {
             switch ((s ?? "").ToLowerInvariant())
             {

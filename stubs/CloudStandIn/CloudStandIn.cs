@@ -17,8 +17,6 @@ namespace NorleRio.Stubs
 {
     public static class CloudStandIn
     {
-        /// <summary>Points credited to a new account, so tipping can be exercised.</summary>
-        public const int SignupPoints = 100;
         /// <summary>Latest version announced by /api/update/latest.</summary>
         public const string LatestVersion = "1.5.72";
 
@@ -38,9 +36,6 @@ namespace NorleRio.Stubs
 
         // In-memory state, reset by Start.
         private static Dictionary<string, Account> _accounts;               // by username (case-insensitive)
-        private static Dictionary<string, int> _points;                     // by scope id (accountId or hwid)
-        private static Dictionary<string, HashSet<string>> _likes;          // "gameId|versionId" -> hwids
-        private static Dictionary<string, Dictionary<string, int>> _tips;   // "gameId|versionId" -> nickname -> total
         private static List<Dictionary<string, object>> _urges;
         private static Dictionary<string, DateTime> _heartbeats;
 
@@ -60,9 +55,6 @@ namespace NorleRio.Stubs
             {
                 if (_listener != null) throw new InvalidOperationException("already started");
                 _accounts = new Dictionary<string, Account>(StringComparer.OrdinalIgnoreCase);
-                _points = new Dictionary<string, int>();
-                _likes = new Dictionary<string, HashSet<string>>();
-                _tips = new Dictionary<string, Dictionary<string, int>>();
                 _urges = new List<Dictionary<string, object>>();
                 _heartbeats = new Dictionary<string, DateTime>();
                 _listener = new HttpListener();
@@ -110,9 +102,7 @@ namespace NorleRio.Stubs
                 if (ctx.Request.HttpMethod == "GET")
                 {
                     object plain;
-                    if (route == "/api/trainers")
-                        plain = new Dictionary<string, object> { { "ok", true }, { "trainers", new List<object>() } };
-                    else if (route == "/api/update/latest")
+                    if (route == "/api/update/latest")
                         plain = new Dictionary<string, object>
                         {
                             { "version", LatestVersion }, { "url", "" }, { "sha256", "" }, { "notes", "当前已是最新版本。" }
@@ -183,14 +173,10 @@ namespace NorleRio.Stubs
                     case "/api/urge":
                         _urges.Add(req);
                         return new Dictionary<string, object> { { "ok", true }, { "message", "已收到" } };
-                    case "/api/version/like": return Like(req);
-                    case "/api/version/tip": return Tip(req);
 
                     // No licence is ever issued here, so everything that needs one is refused.
                     case "/api/activate": return Fail("激活码无效或已被使用");
                     case "/api/verify": return Fail("激活码无效");
-                    case "/api/ai/generate-trainer":
-                        return new Dictionary<string, object> { { "ok", false }, { "reason", "REQUIRE_VIP" }, { "message", "仅限付费 VIP 会员使用 AI 共创功能，请先激活会员！" } };
                     case "/api/ai/agent/step": return Fail("NO_SUBSCRIPTION");
                     case "/api/ai/localize": return Fail("仅限付费 VIP 会员使用 AI 本地化功能，未扣除积分");
                     case "/api/ai/confirm-charge": return Fail("扣分凭据无效");
@@ -231,7 +217,6 @@ namespace NorleRio.Stubs
             };
             a.PasswordHash = HashPassword(a.Salt, password);
             _accounts[username] = a;
-            _points[a.AccountId] = SignupPoints;
             return SessionReply(a);
         }
 
@@ -264,57 +249,10 @@ namespace NorleRio.Stubs
             return new Dictionary<string, object> { { "ok", true }, { "accountId", a.AccountId } };
         }
 
-        private static int BalanceOf(string scope)
-        {
-            int p;
-            return _points.TryGetValue(scope, out p) ? p : 0;
-        }
-
+        /// <summary>Billing is unpaid here: no points are ever bought, so every balance is 0.</summary>
         private static Dictionary<string, object> Points(Dictionary<string, object> req)
         {
-            return new Dictionary<string, object> { { "ok", true }, { "points", BalanceOf(Str(req, "hwid")) } };
-        }
-
-        private static Dictionary<string, object> Like(Dictionary<string, object> req)
-        {
-            string key = Str(req, "gameId") + "|" + Str(req, "versionId");
-            HashSet<string> set;
-            if (!_likes.TryGetValue(key, out set)) _likes[key] = set = new HashSet<string>();
-            bool added = set.Add(Str(req, "hwid"));
-            return new Dictionary<string, object>
-            {
-                { "ok", added }, { "likes", set.Count }, { "message", added ? "点赞成功" : "你已经点过赞了" }
-            };
-        }
-
-        private static Dictionary<string, object> Tip(Dictionary<string, object> req)
-        {
-            string scope = Str(req, "hwid");
-            string nick = Str(req, "nickname");
-            string key = Str(req, "gameId") + "|" + Str(req, "versionId");
-            int amount;
-            if (!int.TryParse(Str(req, "amount"), out amount) || amount <= 0) return Fail("打赏积分无效");
-            int balance = BalanceOf(scope);
-            Dictionary<string, int> board;
-            if (!_tips.TryGetValue(key, out board)) _tips[key] = board = new Dictionary<string, int>();
-
-            bool ok = balance >= amount;
-            if (ok)
-            {
-                balance -= amount;
-                _points[scope] = balance;
-                int prev;
-                board.TryGetValue(nick, out prev);
-                board[nick] = prev + amount;
-            }
-            List<object> top = board.OrderByDescending(kv => kv.Value).Take(3)
-                .Select(kv => (object)new Dictionary<string, object> { { "nickname", kv.Key }, { "tier", "" }, { "total", kv.Value } })
-                .ToList();
-            return new Dictionary<string, object>
-            {
-                { "ok", ok }, { "tipsTotal", board.Values.Sum() }, { "pointsRemaining", balance },
-                { "topTippers", top }, { "message", ok ? "打赏成功，感谢支持！" : "积分不足" }
-            };
+            return new Dictionary<string, object> { { "ok", true }, { "points", 0 } };
         }
 
         /// <summary>The client's envelope: {iv: hex, data: base64 AES-CBC, sig: hex HMAC(iv:data)}.</summary>

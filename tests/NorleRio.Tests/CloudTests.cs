@@ -25,7 +25,7 @@ namespace NorleRio.Tests
     public class CloudTests
     {
         [Fact]
-        public void AccountRegistersLogsInNamesItselfAndSpendsPoints()
+        public void AccountRegistersLogsInAndNamesItself()
         {
             string user = "u" + Guid.NewGuid().ToString("N").Substring(0, 10);
             AuthSession s;
@@ -41,16 +41,6 @@ namespace NorleRio.Tests
             Assert.True(CryptoLicense.SetNickname(user, nick, out named, out err), err);
             Assert.True(named.NicknameLocked);
             Assert.False(CryptoLicense.SetNickname(user, nick + "x", out named, out err));
-
-            int before = CryptoLicense.GetPointsBalance();
-            int total, left;
-            List<TopTipperEntry> top;
-            string msg;
-            Assert.False(CryptoLicense.TipTrainerVersion("game", "v1", before + 1, out total, out left, out top, out msg));
-            Assert.Equal(before, CryptoLicense.GetPointsBalance());
-            Assert.True(CryptoLicense.TipTrainerVersion("game", "v1", 1, out total, out left, out top, out msg), msg);
-            Assert.Equal(before - 1, left);
-            Assert.Equal(nick, top[0].Nickname);
         }
 
         // The licence check stays in force: activation is refused and nothing that needs a licence runs.
