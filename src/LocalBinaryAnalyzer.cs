@@ -32,7 +32,7 @@ namespace NorleRio
         }
 
         /// <summary>
-        /// Picks the main game executable under gameDir: valid PE files (StaticPeAnalyzer.LoadImage)
+        /// Picks the main game executable under gameDir: PE files of any size (LoadImage headersOnly)
         /// that are not installers, crash reporters, anti-cheat services or launchers; an Unreal
         /// "-Shipping.exe" wins, otherwise the largest file. Returns "" when none fits.
         /// </summary>
@@ -67,7 +67,7 @@ namespace NorleRio
                 long size;
                 try { size = new FileInfo(f).Length; } catch { continue; }
                 string err;
-                var img = StaticPeAnalyzer.LoadImage(f, out err);
+                var img = StaticPeAnalyzer.LoadImage(f, out err, true);
                 if (img == null) continue;
 
                 // Shipping builds rank above every other file; size ranks the rest.

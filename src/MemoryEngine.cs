@@ -724,7 +724,7 @@ namespace NorleRio
             int displSize = writer.MemoryDisplSize <= 1 ? (bitness == 64 ? 8 : 4) : writer.MemoryDisplSize;
             for (int k = 0; k < data.Length; k += 4)
             {
-                var mem = new MemoryOperand(writer.MemoryBase, writer.MemoryIndex, writer.MemoryIndexScale, (long)writer.MemoryDisplacement64 + k, displSize, false, writer.SegmentPrefix);
+                var mem = new MemoryOperand(writer.MemoryBase, writer.MemoryIndex, writer.MemoryIndexScale, bitness == 64 ? (long)writer.MemoryDisplacement64 + k : (uint)(writer.MemoryDisplacement32 + k), displSize, false, writer.SegmentPrefix);
                 code.Add(Instruction.Create(Code.Mov_rm32_imm32, mem, BitConverter.ToUInt32(data, k)));
             }
             code.AddRange(orig.Skip(1));

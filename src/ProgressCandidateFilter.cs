@@ -17,14 +17,15 @@ namespace NorleRio
         /// <summary>
         /// A value is a clock when, over at least 3 sampling steps, it moves by about one sampling
         /// interval every step (seconds, ±20 %) or by about the interval in milliseconds. The first
-        /// step (initial scan value → first reading) is skipped since it is not on the sampling cadence.
+        /// two steps (initial scan value → streaming-scan value → first reading) are skipped since
+        /// they are not on the sampling cadence.
         /// </summary>
         public static bool IsTimerHistory(List<double> hist, double intervalSeconds)
         {
-            if (hist == null || hist.Count < 5 || intervalSeconds <= 0) return false;
+            if (hist == null || hist.Count < 6 || intervalSeconds <= 0) return false;
             int sign = 0;
             bool sec = true, ms = true;
-            for (int i = 2; i < hist.Count; i++)
+            for (int i = 3; i < hist.Count; i++)
             {
                 double d = hist[i] - hist[i - 1];
                 int s = Math.Sign(d);

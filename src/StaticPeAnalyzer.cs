@@ -155,8 +155,9 @@ namespace NorleRio
 
         /// <summary>
         /// 装载/提取具有强线程锁保护的 PeImage 缓存数据模型。
+        /// headersOnly reads just the first 64 KiB (any file size, Data is partial, not cached).
         /// </summary>
-        public static PeImage LoadImage(string filePath, out string error)
+        public static PeImage LoadImage(string filePath, out string error, bool headersOnly = false)
         {
             error = null;
             if (string.IsNullOrWhiteSpace(filePath) || !File.Exists(filePath))
@@ -183,13 +184,15 @@ namespace NorleRio
 
             FileInfo fi = new FileInfo(fullPath);
             // Files over 256 MiB are refused because the whole file is held in memory.
-            if (fi.Length > 256L * 1024L * 1024L)
+            if (!headersOnly && fi.Length > 256L * 1024L * 1024L)
             {
                 error = "目标文件超过 256MB 上限，暂不支持离线静态加载";
                 return null;
             }
 
-            byte[] data = File.ReadAllBytes(fullPath);
+            byte[] data;
+            if (headersOnly) using (var br = new BinaryReader(File.OpenRead(fullPath))) data = br.ReadBytes(65536);
+            else data = File.ReadAllBytes(fullPath);
             // The file must be at least 256 bytes and start with the "MZ" DOS signature.
             if (data.Length < 256 || data[0] != 0x4D || data[1] != 0x5A)
             {
@@ -258,6 +261,7 @@ namespace NorleRio
                     Characteristics = BitConverter.ToUInt32(data, secStart + 36)
                 });
             }
+            if (headersOnly) return img;
 
             lock (_cacheLock)
             {

@@ -9,25 +9,30 @@ namespace NorleRio.Tests
     public class PartTests
     {
         // Binding a game folder: the main executable is a valid PE that is not an installer, and a
-        // Shipping build wins over a bigger file.
+        // Shipping build wins over a bigger file, even one past static analysis's 256 MiB limit.
         [Fact]
         public void BindingAFolderPicksTheGameExecutable()
         {
             string dir = Path.Combine(Path.GetTempPath(), "norlerio-bind-" + System.Guid.NewGuid().ToString("N"));
+            string game = Path.Combine(dir, "Binaries", "Game-Win64-Shipping.exe"), msg, detail;
             Directory.CreateDirectory(Path.Combine(dir, "Binaries"));
             File.Move(TestPe.Write(true, new byte[] { 0xC3 }), Path.Combine(dir, "unins000.exe"));
-            File.Move(TestPe.Write(true, new byte[] { 0xC3 }), Path.Combine(dir, "Binaries", "Game-Win64-Shipping.exe"));
+            File.Move(TestPe.Write(true, new byte[] { 0xC3 }), game);
+            File.Move(TestPe.Write(true, new byte[] { 0xC3 }), Path.Combine(dir, "Tool.exe"));
+            using (var fs = File.OpenWrite(game)) fs.SetLength(300L << 20);
             File.WriteAllBytes(Path.Combine(dir, "notes.exe"), new byte[4096]);
-            string msg, detail;
-            Assert.Equal(Path.Combine(dir, "Binaries", "Game-Win64-Shipping.exe"), LocalBinaryAnalyzer.DetectMainGameExecutable(dir, out msg, out detail));
+            Assert.Equal(game, LocalBinaryAnalyzer.DetectMainGameExecutable(dir, out msg, out detail));
+            Assert.Null(StaticPeAnalyzer.LoadImage(game, out msg));
             Assert.Equal("", LocalBinaryAnalyzer.DetectMainGameExecutable(Path.Combine(dir, "missing"), out msg, out detail));
+            Directory.Delete(dir, true);
         }
 
         // The agent's writer and progress filters, and the hook cover that patch_code needs.
         [Fact]
         public void AgentFiltersDropTimersStackWritesAndSystemModules()
         {
-            Assert.True(ProgressCandidateFilter.IsTimerHistory(new List<double> { 3, 10, 10.5, 11, 11.52, 12 }, 0.5));
+            // initial scan value, streaming-scan value, then readings every 0.5 s
+            Assert.True(ProgressCandidateFilter.IsTimerHistory(new List<double> { 3, 8, 10, 10.5, 11, 11.52 }, 0.5));
             Assert.False(ProgressCandidateFilter.IsTimerHistory(new List<double> { 3, 10, 11, 12, 13, 14 }, 0.5));
             Assert.True(ProgressCandidateFilter.IsExcludedWriterModule("VCRUNTIME140.dll"));
             Assert.False(ProgressCandidateFilter.IsExcludedWriterModule("Game.exe"));
