@@ -1,21 +1,23 @@
 using System;
+using System.Collections.Generic;
 using System.Runtime.InteropServices;
 
 namespace NorleRio {
 
     /// <summary>
     /// Owns the global Ctrl+Shift hotkeys of one window handle. Y and N are one-shot per prompt,
-    /// while H stays registered until unregistered.
+    /// while H stays registered until unregistered. Trainer option hotkeys are F1–F12 without modifier.
     /// </summary>
     public class AgentHotkeyManager : IDisposable {
         public const int HOTKEY_AGENT_Y = 9301;
         public const int HOTKEY_AGENT_N = 9302;
         public const int HOTKEY_AGENT_H = 9303;
+        public const int HOTKEY_TRAINER_F1 = 9311;
         /// <summary>
         /// MOD_CONTROL (0x0002) | MOD_SHIFT (0x0004) = 0x0006.
         /// </summary>
         public const uint MOD_CONTROL_SHIFT = 0x0002 | 0x0004;
-        public const uint VK_Y = 0x59, VK_N = 0x4E, VK_H = 0x48;
+        public const uint VK_Y = 0x59, VK_N = 0x4E, VK_H = 0x48, VK_F1 = 0x70;
         public const int WM_HOTKEY = 0x0312;
 
         [DllImport("user32.dll", SetLastError = true)]
@@ -29,9 +31,10 @@ namespace NorleRio {
         private Action _toggleHudCallback;
         private bool _hRegistered;
         private bool _ynRegistered;
+        private readonly Dictionary<int, Action> _fkeys = new Dictionary<int, Action>();
 
         public bool IsRegistered {
-            get { return _hRegistered || _ynRegistered; }
+            get { return _hRegistered || _ynRegistered || _fkeys.Count > 0; }
         }
 
         public AgentHotkeyManager() { _hWnd = IntPtr.Zero; }
@@ -40,7 +43,7 @@ namespace NorleRio {
         public void BindWindow(IntPtr hWnd) {
             // Hotkeys belong to the handle they were registered with, so moving to another window
             // first releases them and clears both callbacks.
-            if ((_hRegistered || _ynRegistered) && _hWnd != hWnd) Unregister();
+            if (IsRegistered && _hWnd != hWnd) Unregister();
             _hWnd = hWnd;
         }
 
@@ -84,6 +87,26 @@ namespace NorleRio {
             }
         }
 
+        /// <summary>
+        /// Registers each "F1".."F12" key with its action, replacing the previous set; keys that do
+        /// not parse, repeat or fail to register are skipped.
+        /// </summary>
+        public void RegisterFunctionKeys(IEnumerable<KeyValuePair<string, Action>> keys) {
+            UnregisterFunctionKeys();
+            if (_hWnd == IntPtr.Zero) return;
+            foreach (var k in keys) {
+                int n;
+                if (k.Key == null || k.Key.Length < 2 || char.ToUpperInvariant(k.Key[0]) != 'F' || !int.TryParse(k.Key.Substring(1), out n) || n < 1 || n > 12) continue;
+                if (!_fkeys.ContainsKey(HOTKEY_TRAINER_F1 + n - 1) && RegisterHotKey(_hWnd, HOTKEY_TRAINER_F1 + n - 1, 0, VK_F1 + (uint)n - 1))
+                    _fkeys[HOTKEY_TRAINER_F1 + n - 1] = k.Value;
+            }
+        }
+
+        public void UnregisterFunctionKeys() {
+            foreach (int id in _fkeys.Keys) UnregisterHotKey(_hWnd, id);
+            _fkeys.Clear();
+        }
+
         public bool Register(Action<string> answerCallback, Action toggleHudCallback = null) {
             bool ok = false;
             if (toggleHudCallback != null) ok = RegisterHudToggle(toggleHudCallback) || ok;
@@ -94,6 +117,7 @@ namespace NorleRio {
         public void Unregister() {
             UnregisterConfirmHotkeys();
             UnregisterHudToggle();
+            UnregisterFunctionKeys();
         }
 
         public bool HandleMessage(int msg, IntPtr wParam, out string answered) {
@@ -114,6 +138,11 @@ namespace NorleRio {
                 Action<string> cb = _answerCallback;
                 UnregisterConfirmHotkeys();
                 if (cb != null) cb(answered);
+                return true;
+            }
+            Action fk;
+            if (_fkeys.TryGetValue(id, out fk)) {
+                fk();
                 return true;
             }
             // Returns false when no toggle callback is set, so the caller can treat the message as

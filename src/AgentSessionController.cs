@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Interop;
 
@@ -65,6 +66,12 @@ namespace NorleRio
         public void UnregisterConfirmHotkeys()
         {
             _hotkeys.UnregisterConfirmHotkeys();
+        }
+
+        /// <summary>Trainer option hotkeys ("F6" with its toggle); replaces the previous set, an empty one releases them.</summary>
+        public void RegisterTrainerHotkeys(IEnumerable<KeyValuePair<string, Action>> keys)
+        {
+            _hotkeys.RegisterFunctionKeys(keys);
         }
 
         /// <summary>

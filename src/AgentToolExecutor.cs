@@ -3206,12 +3206,14 @@ namespace NorleRio
         }
 
         /// <summary>
-        /// After finish only the test writes at adopted feature addresses remain; they now belong
-        /// to the trainer profile, so they are forgotten here and never reverted.
+        /// After finish: reverts what no feature adopted; the adopted test writes and patches now
+        /// belong to the trainer profile, so they are forgotten here and never reverted.
         /// </summary>
         public void AdoptWrittenAddressesToProfile()
         {
+            RestoreUnadoptedWrites();
             _originalValues.Clear();
+            _patches.Clear();
         }
 
         /// <summary>紧急复位：先停掉锁定线程，再还原全部试写与补丁。</summary>

@@ -35,6 +35,7 @@ namespace NorleRio
         private string selectedProcessInfo;
         private string selectedGameName;
         private string selectedExePath;
+        private string selectedGameDir;
         private bool liveGuideActive;
         private string liveGuidePrompt;
         private bool isLocMode;
@@ -86,7 +87,8 @@ namespace NorleRio
             {
                 sendBtn.IsEnabled = true;
                 sendBtn.Content = sendButtonText;
-                if (agentProgressPanel.Visibility == Visibility.Visible && !agentWaitingUser && specialActionHost.Content == null)
+                // The "📡" pattern line of a finish stays until the next step.
+                if (agentProgressPanel.Visibility == Visibility.Visible && !agentWaitingUser && specialActionHost.Content == null && !agentProgStepLbl.Text.StartsWith("📡"))
                     agentProgressPanel.Visibility = Visibility.Collapsed;
             }
         }
@@ -112,10 +114,14 @@ namespace NorleRio
                 setBreathingGuide(false);
                 isLocMode = false;
                 selectedExePath = null;
+                selectedGameDir = null;
                 selectedLocFilesInfo = null;
                 adg._aiSessionExePath = null;
+                adg.UnregisterConfirmHotkeys();
+                bindGameBtn.Content = "➕ 选择游戏目录";
                 chatStack.Children.Clear();
                 specialActionHost.Content = null;
+                agentProgressPanel.Visibility = Visibility.Collapsed;
             }
             selectedGameName = game.DisplayName;
             selectedProcessInfo = game.ProcessName;
@@ -169,6 +175,8 @@ namespace NorleRio
             tools.Children.Add(refreshBtn);
             trainerPanel.Children.Add(tools);
 
+            // The shown trainer's option hotkeys replace the previous set; none when nothing is loaded.
+            adg.RegisterTrainerHotkeys(trainerRuntime.Options.Select(o => new KeyValuePair<string, Action>(o.Hotkey, () => { setOption(o, !o.Enabled); renderTrainerPage(); })));
             if (currentTrainerSpec == null || trainerRuntime.Options.Count == 0)
             {
                 trainerPanel.Children.Add(new TextBlock
@@ -224,23 +232,26 @@ namespace NorleRio
             Border toggle = null;
             toggle = DarkTheme.CreatePillToggle(opt.Enabled, on =>
             {
-                string err;
-                if (on && !tryAttachLive())
-                {
-                    addBubble(false, AppLang.T("lock_wait"));
-                    renderTrainerPage();
-                    return;
-                }
-                if (!trainerRuntime.SetEnabled(opt, on, out err))
-                {
-                    addBubble(false, "❌ 「" + opt.Label + "」" + (on ? "开启" : "关闭") + "失败：" + err);
-                    renderTrainerPage();
-                }
+                if (!setOption(opt, on)) renderTrainerPage();
             });
             Grid.SetColumn(toggle, 1);
             g.Children.Add(toggle);
             card.Child = g;
             return card;
+        }
+
+        /// <summary>Switches an option on or off as its switch and hotkey do; false (with a bubble) when it failed.</summary>
+        private bool setOption(TrainerOption opt, bool on)
+        {
+            string err;
+            if (on && !tryAttachLive())
+            {
+                addBubble(false, AppLang.T("lock_wait"));
+                return false;
+            }
+            if (trainerRuntime.SetEnabled(opt, on, out err)) return true;
+            addBubble(false, "❌ 「" + opt.Label + "」" + (on ? "开启" : "关闭") + "失败：" + err);
+            return false;
         }
 
         private Button makeButton(string text, Color bg, Color fg)
@@ -286,7 +297,7 @@ namespace NorleRio
             isLocMode = !isLocMode;
             if (isLocMode)
             {
-                selectedLocFilesInfo = describeLocFiles(Path.GetDirectoryName(selectedExePath));
+                selectedLocFilesInfo = describeLocFiles(selectedGameDir);
                 addBubble(false, "🌐 已切换到本地化翻译模式（每次 10 积分）。请描述需要翻译的内容或目标语言。");
             }
             else
@@ -327,6 +338,7 @@ namespace NorleRio
                 return;
             }
             selectedExePath = exe;
+            selectedGameDir = folder;
             adg._aiSessionExePath = exe;
             if (string.IsNullOrEmpty(selectedProcessInfo)) selectedProcessInfo = Path.GetFileName(exe);
             if (agentExecutor != null) agentExecutor.GameDirectory = folder;
@@ -544,7 +556,11 @@ namespace NorleRio
         private Dictionary<string, object> LoadLastAiHistoryNode()
         {
             var list = LoadAiHistory();
-            return list.Count > 0 ? list[list.Count - 1] as Dictionary<string, object> : null;
+            var node = list.Count > 0 ? list[list.Count - 1] as Dictionary<string, object> : null;
+            // A direct_lock address holds only in the game session that captured it, so it is not brought back.
+            if (node != null && node.ContainsKey("options") && node["options"] is object[] opts)
+                node["options"] = opts.Where(o => !(o is Dictionary<string, object> d && d.ContainsKey("mode") && Convert.ToString(d["mode"]) == "direct_lock")).ToArray();
+            return node;
         }
 
         /// <summary>Refreshes the points label from the server in the background.</summary>

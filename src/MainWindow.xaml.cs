@@ -241,13 +241,14 @@ namespace NorleRio
                 return;
             }
 
-            string gameDir = Path.GetDirectoryName(exePath);
+            string gameDir = selectedGameDir ?? Path.GetDirectoryName(exePath);
 
             // The executor is reused across messages. The executable path is refreshed every send
             // because the bound game can change.
             if (agentExecutor == null)
             {
                 agentExecutor = new AgentToolExecutor(liveEngine, gameDir, selectedProcessInfo, selectedGameName);
+                agentExecutor.OnCountdownTick = (text, sec) => Dispatcher.BeginInvoke(new Action(() => { agentProgressPanel.Visibility = System.Windows.Visibility.Visible; agentProgStepLbl.Text = text; }));
             }
             agentExecutor.MainExecutablePath = exePath;
 

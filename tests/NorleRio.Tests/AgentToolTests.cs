@@ -85,6 +85,18 @@ namespace NorleRio.Tests
             Assert.Equal("ANTI_CHEAT_DETECTED", ex.ExecuteTool("get_context", Args())["reason"]);
         }
 
+        // After the page applied a finish, the executor reverts what no feature adopted and hands
+        // adopted patches over, so its Dispose restores nothing under a switched-on trainer patch.
+        [Fact]
+        public void AdoptingAfterFinishLeavesNoPatchForDisposeToRevert()
+        {
+            var ex = new AgentToolExecutor(new MemoryEngine());
+            ex.Patches["p1"] = new AgentToolExecutor.PatchRecord { PatchId = "p1", Kind = "nop", Address = 0x1000, OrigBytes = new byte[] { 0x89, 0x01 }, Adopted = true };
+            ex.Patches["p2"] = new AgentToolExecutor.PatchRecord { PatchId = "p2", Kind = "nop", Address = 0x2000, OrigBytes = new byte[] { 0x89, 0x01 } };
+            ex.AdoptWrittenAddressesToProfile();
+            Assert.Empty(ex.Patches);
+        }
+
         [Theory]
         [InlineData(100.5, true)]
         [InlineData(0.0, true)]
