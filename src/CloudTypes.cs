@@ -34,7 +34,7 @@ namespace NorleRio
         public int Total { get; set; }
     }
 
-    /// <summary>云端 /api/update/check 返回的更新清单（字段名即 JSON 名）</summary>
+    /// <summary>云端 /api/update/latest 返回的更新清单（字段名即 JSON 名）</summary>
     public class UpdateManifest
     {
         public string version { get; set; }

@@ -77,11 +77,6 @@ namespace NorleRio
         /// <summary>Execute breakpoint on the writer: Item1 = hits, Item2 = distinct addresses it wrote to.</summary>
         public static Tuple<int, int> TraceWriter(int pid, ulong address, InstructionInfo instr, bool is32, int timeoutMs, MemoryEngine engine)
         {
-            if (instr == null)
-            {
-                byte[] buf;
-                if (engine.TryReadRawBytes(new IntPtr((long)address), 16, out buf)) instr = MiniDisasm.Disassemble(buf, 0, address, !is32);
-            }
             int hits = 0;
             var targets = new HashSet<ulong>();
             Run(pid, is32, timeoutMs, ctx =>

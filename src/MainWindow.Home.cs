@@ -28,8 +28,8 @@ namespace NorleRio
         private TextBox _searchBox;
         private string _selectedCategory = "全部";
         private bool _myGamesOnly;
-        // The full library shows this many games first; each 预览更多 click adds 15.
-        private int _allGamesVisibleCount = 24;
+        // The full library shows this many games first, fewer than the 12 shipped ones; each 预览更多 click adds 15.
+        private int _allGamesVisibleCount = 9;
 
         private Border _heroBannerCard;
         private Image _heroBannerImg;
@@ -49,6 +49,8 @@ namespace NorleRio
         private Border _navMyGamesTab, _navAllGamesTab;
         private Border _accountAvatar;
         private TextBlock _accountNickLbl;
+        private StackPanel _accountBox;
+        private TextBlock _searchHint, _myGamesTitleLbl;
         private SettingsPanel _settingsPanel;
         private MembershipPanel _membershipPanel;
         // Whether the game page was showing when a settings/membership page covered it.
@@ -70,6 +72,24 @@ namespace NorleRio
             BuildTopBar(session);
             BuildLibrary();
             initChatPanel(session);
+            BuildMembershipPanel();
+            ApplyLangTexts();
+            Action<string> onLang = lang => ApplyLangTexts();
+            AppLang.LanguageChanged += onLang;
+            Closed += (s, e) => AppLang.LanguageChanged -= onLang;
+        }
+
+        /// <summary>
+        /// Sets every text the main window takes from AppLang; runs again on each language switch.
+        /// </summary>
+        private void ApplyLangTexts()
+        {
+            ((TextBlock)_navAllGamesTab.Child).Text = AppLang.T("nav_all_games");
+            ((TextBlock)_navMyGamesTab.Child).Text = AppLang.T("nav_my_games");
+            _searchHint.Text = "🔍 " + AppLang.T("search_ph");
+            _accountBox.ToolTip = AppLang.T("settings_tooltip");
+            _myGamesTitleLbl.Text = "⭐ " + AppLang.T("nav_my_games");
+            if (selectedGameName != null) renderTrainerPage();
         }
 
         /// <summary>
@@ -142,17 +162,17 @@ namespace NorleRio
             else
                 navPanel.Children.Add(new TextBlock { Text = "BRIMEZA", FontSize = 18, FontWeight = FontWeights.Bold, Foreground = new SolidColorBrush(DarkTheme.BrandGold), Margin = new Thickness(0, 0, 20, 0), VerticalAlignment = VerticalAlignment.Center });
 
-            _navAllGamesTab = CreateNavTab(AppLang.T("nav_all_games"), false);
-            _navMyGamesTab = CreateNavTab(AppLang.T("nav_my_games"), true);
+            _navAllGamesTab = CreateNavTab(false);
+            _navMyGamesTab = CreateNavTab(true);
             navPanel.Children.Add(_navAllGamesTab);
             navPanel.Children.Add(_navMyGamesTab);
             StyleNavTabs();
 
             // The placeholder sits under the box and hides once there is text.
             var searchWrap = new Grid { Width = 300, Margin = new Thickness(16, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
-            var placeholder = new TextBlock
+            var placeholder = _searchHint = new TextBlock
             {
-                Text = "🔍 " + AppLang.T("search_ph"), FontSize = 12.5, IsHitTestVisible = false,
+                FontSize = 12.5, IsHitTestVisible = false,
                 Foreground = new SolidColorBrush(DarkTheme.TextMuted), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(11, 0, 0, 0)
             };
             _searchBox = new TextBox
@@ -185,7 +205,7 @@ namespace NorleRio
             accountPanel.Children.Add(memberBtn);
 
             string nick = string.IsNullOrWhiteSpace(session.Nickname) ? session.Username : session.Nickname;
-            var account = new StackPanel { Orientation = Orientation.Horizontal, Cursor = Cursors.Hand, Background = Brushes.Transparent, ToolTip = AppLang.T("settings_tooltip") };
+            var account = _accountBox = new StackPanel { Orientation = Orientation.Horizontal, Cursor = Cursors.Hand, Background = Brushes.Transparent };
             _accountAvatar = new Border
             {
                 Width = 30, Height = 30, CornerRadius = new CornerRadius(15), Margin = new Thickness(0, 0, 8, 0),
@@ -199,12 +219,12 @@ namespace NorleRio
             accountPanel.Children.Add(account);
         }
 
-        private Border CreateNavTab(string text, bool myGames)
+        private Border CreateNavTab(bool myGames)
         {
             var tab = new Border
             {
                 Padding = new Thickness(14, 6, 14, 6), Margin = new Thickness(0, 0, 6, 0), CornerRadius = new CornerRadius(14),
-                Cursor = Cursors.Hand, Child = new TextBlock { Text = text, FontSize = 13 }
+                Cursor = Cursors.Hand, Child = new TextBlock { FontSize = 13 }
             };
             tab.MouseLeftButtonUp += (s, e) =>
             {
@@ -256,7 +276,7 @@ namespace NorleRio
             libraryHost.Children.Add(promo);
 
             var barStack = new StackPanel();
-            barStack.Children.Add(new TextBlock { Text = "⭐ " + AppLang.T("nav_my_games"), FontSize = 15, FontWeight = FontWeights.Bold, Foreground = new SolidColorBrush(DarkTheme.TextPrimary) });
+            barStack.Children.Add(_myGamesTitleLbl = new TextBlock { FontSize = 15, FontWeight = FontWeights.Bold, Foreground = new SolidColorBrush(DarkTheme.TextPrimary) });
             _myGamesCountLbl = new TextBlock { FontSize = 11.5, Foreground = new SolidColorBrush(DarkTheme.TextMuted), Margin = new Thickness(0, 3, 0, 0) };
             barStack.Children.Add(_myGamesCountLbl);
             _myGamesBar = new Border { Child = barStack, Margin = new Thickness(0, 0, 0, 12), Visibility = Visibility.Collapsed };
@@ -399,27 +419,19 @@ namespace NorleRio
             ShowHostedPage(_settingsPanel);
         }
 
+        /// <summary>Built with the window, so its countdown timer counts hour-plan time from the start.</summary>
+        private void BuildMembershipPanel()
+        {
+            _membershipPanel = new MembershipPanel();
+            _membershipPanel.BackRequested += CloseHostedPage;
+            // Redeemed codes may add points, so the top bar balance is fetched again.
+            _membershipPanel.LicenseActivated += lic => updateSubExpiry();
+            Closed += (s, e) => _membershipPanel.StopCountdown();
+        }
+
         private void ShowMembership()
         {
-            // Kept once built: the panel runs its own countdown timer.
-            if (_membershipPanel == null)
-            {
-                _membershipPanel = new MembershipPanel();
-                _membershipPanel.BackRequested += CloseHostedPage;
-                _membershipPanel.LicenseActivated += lic =>
-                {
-                    // Redeemed codes may add points, so the top bar balance is fetched again.
-                    Task.Run(() => CryptoLicense.GetPointsBalance()).ContinueWith(t =>
-                    {
-                        if (!t.IsFaulted && !t.IsCanceled)
-                            Dispatcher.BeginInvoke(new Action(() => pointsLbl.Text = "⚡ 肆玩积分：" + t.Result + " 积分"));
-                    });
-                };
-            }
-            else
-            {
-                _membershipPanel.RefreshLicenseStatus();
-            }
+            _membershipPanel.RefreshLicenseStatus();
             ShowHostedPage(_membershipPanel);
         }
 
@@ -436,8 +448,9 @@ namespace NorleRio
             {
                 var next = new MainWindow(auth.ResultSession);
                 Application.Current.MainWindow = next;
-                next.Show();
+                // Closed first, so this window's hotkeys and timers are released before next registers its own.
                 Close();
+                next.Show();
             }
             else
             {

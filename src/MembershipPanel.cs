@@ -55,6 +55,9 @@ namespace NorleRio
             RefreshLicenseStatus();
         }
 
+        /// <summary>Stops the countdown when the owning window closes.</summary>
+        public void StopCountdown() { _countdownTimer.Stop(); }
+
         /// <summary>
         /// Returns the hour-plan balance in seconds, or 0 when the licence is null or not an hour
         /// plan. Sources are tried in order: a stored positive RemainingSeconds, then an

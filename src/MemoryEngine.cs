@@ -446,7 +446,7 @@ namespace NorleRio
             }
             if (count > 0)
             {
-                res.RegionMatches.Add(new RegionCandidateMatches { BaseAddress = baseAddr, ValueType = type, Bitmap = bits, Data = cur, Count = count });
+                res.RegionMatches.Add(new RegionCandidateMatches { BaseAddress = baseAddr, ValueType = type, Bitmap = bits, Data = cur });
                 res.TotalMatches += count;
             }
             return true;

@@ -60,7 +60,6 @@ namespace NorleRio
         /// <summary>第 i 位对应偏移 i*4</summary>
         public ulong[] Bitmap;
         public byte[] Data;
-        public long Count;
     }
 
     /// <summary>位图相对筛选的结果</summary>

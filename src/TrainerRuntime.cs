@@ -34,8 +34,6 @@ namespace XiRangFidelityEngine
         private readonly object _sync = new object();
         private Timer _lockTimer;
 
-        public string GameName { get; private set; }
-        public string ProcessName { get; private set; }
         public string Summary { get; private set; }
         public List<TrainerOption> Options { get { return _options; } }
 
@@ -50,8 +48,6 @@ namespace XiRangFidelityEngine
         {
             DisableAll();
             lock (_sync) _options.Clear();
-            GameName = Str(spec, "gameName");
-            ProcessName = Str(spec, "processName");
             Summary = Str(spec, "summary");
             var list = spec != null && spec.ContainsKey("options") ? spec["options"] as IEnumerable : null;
             if (list == null) return;
