@@ -7,6 +7,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using Iced.Intel;
+using static Iced.Intel.AssemblerRegisters;
 
 namespace NorleRio
 {
@@ -757,6 +758,148 @@ namespace NorleRio
                 addr = regionEnd;
             }
             return IntPtr.Zero;
+        }
+
+        // ============================================================
+        // 时间倍率：QueryPerformanceCounter 钩子
+        // ============================================================
+
+        private const int TimeScaleEntry = 0x50;
+
+        /// <summary>
+        /// 钩住目标进程的 kernel32!QueryPerformanceCounter：写入倍率 1 的代码洞与 jmp，再经 SetTimeScale 切到 factor。
+        /// 由 UninstallAobCave(hookAddress, originalBytes, caveAddress) 还原
+        /// </summary>
+        public bool InstallTimeScale(double factor, out byte[] originalBytes, out IntPtr hookAddress, out IntPtr caveAddress, out string error)
+        {
+            originalBytes = null;
+            caveAddress = IntPtr.Zero;
+            long qpc = FindExport("kernel32.dll", "QueryPerformanceCounter");
+            hookAddress = new IntPtr(qpc);
+            byte[] head;
+            int cover;
+            List<InstructionInfo> instrs;
+            if (qpc == 0 || !TryReadRawBytes(hookAddress, 32, out head))
+            {
+                error = "未在游戏进程中找到 QueryPerformanceCounter";
+                return false;
+            }
+            if (!MiniDisasm.CalculateHookCover(head, 0, (ulong)qpc, !_is32, out cover, out instrs, out error)) return false;
+            byte[] orig = head.Take(cover).ToArray();
+            IntPtr cave = AllocNear(qpc, 4096);
+            if (cave == IntPtr.Zero)
+            {
+                error = "分配代码洞内存失败";
+                return false;
+            }
+            byte[] code = BuildTimeScaleCave(orig, (ulong)qpc, (ulong)cave.ToInt64(), _is32 ? 32 : 64);
+            if (code == null || !WriteProtectedBytes(cave, code) || !WriteProtectedBytes(hookAddress, BuildHookJump(qpc, cave.ToInt64() + TimeScaleEntry, cover)) || !SetTimeScale(cave, factor))
+            {
+                UninstallAobCave(hookAddress, orig, cave);
+                error = code == null ? "QueryPerformanceCounter 开头的指令无法搬入代码洞" : "写入代码洞失败";
+                return false;
+            }
+            originalBytes = orig;
+            caveAddress = cave;
+            return true;
+        }
+
+        /// <summary>
+        /// 改写运行中的倍率：备用数据块写入新倍率和新旧两条时间线的交点作基准，再切换活动块指针，钩子总读到完整的一组。
+        /// 倍率变小时交点取 10ms 之后，切换前后返回的计数都不倒退
+        /// </summary>
+        public bool SetTimeScale(IntPtr cave, double factor)
+        {
+            long c = cave.ToInt64(), active;
+            byte[] blk;
+            if (!TryReadPointer(c, out active) || !TryReadRawBytes(new IntPtr(active), 24, out blk)) return false;
+            double old = BitConverter.ToDouble(blk, 0);
+            long real = Stopwatch.GetTimestamp() + (factor < old ? Stopwatch.Frequency / 100 : 0);
+            long fake = BitConverter.ToInt64(blk, 16) + (long)Math.Ceiling((real - BitConverter.ToInt64(blk, 8)) * old);
+            long next = active == c + 0x10 ? c + 0x30 : c + 0x10;
+            return WriteProtectedBytes(new IntPtr(next), TimeScaleBlock(factor, real, fake)) && WriteProtectedBytes(cave, BitConverter.GetBytes(next));
+        }
+
+        /// <summary>
+        /// 时间倍率代码洞：+0 活动数据块指针；+0x10、+0x30 两个数据块 {倍率 double, 基准真实计数, 基准伪计数, x87 控制字}，
+        /// 初始为 +0x10 = {1, 0, 0}（原样）；+0x50 钩子：经跳板（被覆盖的原指令 + jmp hook+len）调用原函数得真实计数，
+        /// 写回 基准伪计数 + (真实计数 - 基准真实计数) × 倍率，返回值不变。64 位 rcx 为指针；32 位 stdcall [esp+4]、ret 4。
+        /// 被覆盖的指令无法重定位时返回 null
+        /// </summary>
+        public static byte[] BuildTimeScaleCave(byte[] originalCode, ulong hookAddress, ulong caveAddress, int bitness)
+        {
+            var a = new Assembler(bitness);
+            var tramp = a.CreateLabel();
+            bool x64 = bitness == 64;
+            AssemblerMemoryOperand top = x64 ? __[rsp] : __[esp], lp = x64 ? __[rbx] : __[ebx], blk = x64 ? __[rdx] : __[edx];
+            if (x64)
+            {
+                a.push(rbx); a.sub(rsp, 0x20); a.mov(rbx, rcx); a.call(tramp);
+                a.mov(rdx, (long)caveAddress); a.mov(rdx, __qword_ptr[rdx]);
+            }
+            else
+            {
+                a.push(ebx); a.mov(ebx, __dword_ptr[esp + 8]); a.push(ebx); a.call(tramp);
+                a.mov(edx, (uint)caveAddress); a.mov(edx, __dword_ptr[edx]); a.sub(esp, 4);
+            }
+            // 在自身的 64 位精度、就近舍入下计算，结束恢复游戏的 x87 控制字
+            a.fnstcw(__word_ptr[top]); a.fldcw(__word_ptr[blk + 24]);
+            a.fild(__qword_ptr[lp]); a.fild(__qword_ptr[blk + 8]); a.fsubp(st1, st0); a.fmul(__qword_ptr[blk]);
+            a.fild(__qword_ptr[blk + 16]); a.faddp(st1, st0); a.fistp(__qword_ptr[lp]);
+            a.fldcw(__word_ptr[top]);
+            if (x64) { a.add(rsp, 0x20); a.pop(rbx); a.ret(); }
+            else { a.add(esp, 4); a.pop(ebx); a.ret(4); }
+
+            a.Label(ref tramp);
+            var decoder = Iced.Intel.Decoder.Create(bitness, new ByteArrayCodeReader(originalCode), hookAddress, DecoderOptions.None);
+            ulong end = hookAddress + (ulong)originalCode.Length;
+            while (decoder.IP < end) a.AddInstruction(decoder.Decode());
+            a.jmp(end);
+
+            var ms = new MemoryStream();
+            ms.Write(BitConverter.GetBytes(caveAddress + 0x10), 0, 8);
+            ms.Write(new byte[8], 0, 8);
+            ms.Write(TimeScaleBlock(1, 0, 0), 0, 32);
+            ms.Write(TimeScaleBlock(1, 0, 0), 0, 32);
+            string err;
+            AssemblerResult result;
+            return a.TryAssemble(new StreamCodeWriter(ms), caveAddress + TimeScaleEntry, out err, out result) ? ms.ToArray() : null;
+        }
+
+        /// <summary>{倍率, 基准真实计数, 基准伪计数, x87 控制字 0x037F（64 位精度、就近舍入、屏蔽异常）}</summary>
+        private static byte[] TimeScaleBlock(double factor, long baseReal, long baseFake)
+        {
+            var b = new byte[32];
+            BitConverter.GetBytes(factor).CopyTo(b, 0);
+            BitConverter.GetBytes(baseReal).CopyTo(b, 8);
+            BitConverter.GetBytes(baseFake).CopyTo(b, 16);
+            BitConverter.GetBytes((ushort)0x037F).CopyTo(b, 24);
+            return b;
+        }
+
+        /// <summary>目标进程中的导出函数地址：读与目标同位数的模块在目标内存里的导出表，跟随 "DLL.函数" 转发；找不到返回 0</summary>
+        private long FindExport(string moduleName, string function)
+        {
+            Func<byte[], int, string> asciiz = (img, at) => Encoding.ASCII.GetString(img, at, Array.IndexOf(img, (byte)0, at) - at);
+            foreach (var m in EnumerateModules(AttachedPid))
+            {
+                byte[] img;
+                if (!string.Equals(m.Item1, moduleName, StringComparison.OrdinalIgnoreCase) || !TryReadRawBytes(m.Item2, m.Item3, out img)) continue;
+                int pe = BitConverter.ToInt32(img, 0x3C);
+                bool pe32 = BitConverter.ToUInt16(img, pe + 24) == 0x10B;
+                if (pe32 != _is32) continue;
+                int exp = BitConverter.ToInt32(img, pe + (pe32 ? 120 : 136)), size = BitConverter.ToInt32(img, pe + (pe32 ? 124 : 140));
+                for (int i = 0; i < BitConverter.ToInt32(img, exp + 24); i++)
+                {
+                    if (asciiz(img, BitConverter.ToInt32(img, BitConverter.ToInt32(img, exp + 32) + 4 * i)) != function) continue;
+                    int rva = BitConverter.ToInt32(img, BitConverter.ToInt32(img, exp + 28) + 4 * BitConverter.ToUInt16(img, BitConverter.ToInt32(img, exp + 36) + 2 * i));
+                    if (rva < exp || rva >= exp + size) return m.Item2.ToInt64() + rva;
+                    string fwd = asciiz(img, rva);
+                    int dot = fwd.IndexOf('.');
+                    return FindExport(fwd.Substring(0, dot) + ".dll", fwd.Substring(dot + 1));
+                }
+            }
+            return 0;
         }
 
         // ============================================================

@@ -25,7 +25,7 @@ namespace XiRangFidelityEngine
 
     /// <summary>
     /// 应用修改器规范：pointer_lock / direct_lock 由定时器持续写入，aob_patch / aob_cave / static_code_cave 改写代码。
-    /// time_scale 无法实现，开启时报告不支持。
+    /// time_scale 钩住游戏的 QueryPerformanceCounter，按 lockValue 倍速流逝。
     /// </summary>
     public class TrainerRuntime : IDisposable
     {
@@ -94,8 +94,8 @@ namespace XiRangFidelityEngine
                     ok = on ? InstallStaticCave(opt, out error) : RestorePatch(opt);
                     break;
                 case "time_scale":
-                    error = "暂不支持时间倍率（time_scale）功能";
-                    return false;
+                    ok = on ? _engine.InstallTimeScale(opt.LockValue, out opt.OrigBytes, out opt.PatchAddress, out opt.CaveAddress, out error) : RestorePatch(opt);
+                    break;
                 default:
                     error = "未知的功能模式: " + opt.Mode;
                     return false;
@@ -116,6 +116,7 @@ namespace XiRangFidelityEngine
         {
             opt.LockValue = value;
             if (opt.Enabled) WriteLock(opt);
+            if (opt.Enabled && opt.Mode == "time_scale") _engine.SetTimeScale(opt.CaveAddress, value);
         }
 
         public void DisableAll()

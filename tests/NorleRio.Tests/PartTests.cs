@@ -1,5 +1,8 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using Iced.Intel;
 using System.Web.Script.Serialization;
 using XiRangFidelityEngine;
 using Xunit;
@@ -58,6 +61,26 @@ namespace NorleRio.Tests
             string err;
             Assert.False(rt.SetEnabled(rt.Options[0], true, out err));
             Assert.False(rt.Options[0].Enabled);
+        }
+
+        // time_scale's QueryPerformanceCounter cave, 64- and 32-bit: the hook calls a trampoline that
+        // runs the covered instructions (a RIP-relative jmp relocated) and jumps back after them.
+        [Fact]
+        public void TimeScaleCaveCallsTheRelocatedOriginal()
+        {
+            foreach (var c in new[] { Tuple.Create(64, new byte[] { 0x48, 0xFF, 0x25, 0x11, 0x22, 0x33, 0x00 }, 0x7FFA12340000UL, 0x7FFA12350000UL), Tuple.Create(32, new byte[] { 0x8B, 0xFF, 0x55, 0x8B, 0xEC }, 0x76540000UL, 0xA00000UL) })
+            {
+                byte[] cave = MemoryEngine.BuildTimeScaleCave(c.Item2, c.Item3, c.Item4, c.Item1);
+                var orig = Decoder.Create(c.Item1, new ByteArrayCodeReader(c.Item2), c.Item3, DecoderOptions.None).ToList();
+                var code = Decoder.Create(c.Item1, new ByteArrayCodeReader(cave, 0x50, cave.Length - 0x50), c.Item4 + 0x50, DecoderOptions.None).ToList();
+                int t = code.FindIndex(i => i.IP == code.First(k => k.FlowControl == FlowControl.Call).NearBranchTarget);
+                Assert.Equal(c.Item1 == 64 ? Code.Retnq : Code.Retnd_imm16, code[t - 1].Code);
+                Assert.Equal(orig, code.Skip(t).Take(orig.Count));
+                Assert.Equal(c.Item3 + (ulong)c.Item2.Length, code[t + orig.Count].NearBranchTarget);
+                Assert.Equal(1.0, BitConverter.ToDouble(cave, 0x10));
+            }
+            // mov rax,[rip+10h] cannot reach its target from a cave 2 GB away
+            Assert.Null(MemoryEngine.BuildTimeScaleCave(new byte[] { 0x48, 0x8B, 0x05, 0x10, 0, 0, 0 }, 0x7FFA12340000UL, 0x10000UL, 64));
         }
 
         // The library remembers requested games and starred games.
