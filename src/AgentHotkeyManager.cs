@@ -97,8 +97,8 @@ namespace NorleRio {
             foreach (var k in keys) {
                 int n;
                 if (k.Key == null || k.Key.Length < 2 || char.ToUpperInvariant(k.Key[0]) != 'F' || !int.TryParse(k.Key.Substring(1), out n) || n < 1 || n > 12) continue;
-                if (!_fkeys.ContainsKey(HOTKEY_TRAINER_F1 + n - 1) && RegisterHotKey(_hWnd, HOTKEY_TRAINER_F1 + n - 1, 0, VK_F1 + (uint)n - 1))
-                    _fkeys[HOTKEY_TRAINER_F1 + n - 1] = k.Value;
+                int id = HOTKEY_TRAINER_F1 + n - 1;
+                if (!_fkeys.ContainsKey(id) && RegisterHotKey(_hWnd, id, 0, VK_F1 + (uint)n - 1)) _fkeys[id] = k.Value;
             }
         }
 
